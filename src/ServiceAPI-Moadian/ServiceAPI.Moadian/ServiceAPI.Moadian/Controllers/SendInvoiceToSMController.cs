@@ -679,7 +679,7 @@ values({invoiceDTO.StatusFactor}, '{SqlText(TaxIDForSM)}', '{SqlText(invoiceDTO.
             {
                 string _filePath1 = string.Format(@"{0}\{1:yyyy-MM-dd_HH-mm-ss}.txt", Pass.Replace(@"\privatekey.txt", string.Empty), DateTime.Now);
                 Directory.CreateDirectory(Path.GetDirectoryName(_filePath1));
-                File.AppendAllText(_filePath1, string.Format("[{0}] {1}", DateTime.Now, errorMessage.Replace(":", string.Empty)));
+                System.IO.File.AppendAllText(_filePath1, string.Format("[{0}] {1}", DateTime.Now, errorMessage.Replace(":", string.Empty)));
             }
             catch (Exception ex)
             {
