@@ -37,7 +37,7 @@ namespace ServiceAPI.Moadian.Tests
                 Thread.Sleep(100);
             }
 
-            KeyPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "-privatekey.txt");
+            KeyPath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "privatekey.txt");
             File.WriteAllText(KeyPath, RSA.Create(2048).ExportPkcs8PrivateKeyPem());
 
             string connectionString = $"Server=127.0.0.1,{port};Database=Moadian;User ID=sa;Password=sa;Encrypt=False";
@@ -76,7 +76,7 @@ namespace ServiceAPI.Moadian.Tests
         {
             client.Dispose();
             factory.Dispose();
-            File.Delete(KeyPath);
+            Directory.Delete(Path.GetDirectoryName(KeyPath), true);
         }
 
         private static bool CanConnect(int port)
