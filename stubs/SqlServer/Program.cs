@@ -2,6 +2,7 @@
 // (port by --port, default 1433), keeps its data in SQLite (--database FILE, else in memory),
 // runs the .sql scripts named on its command line (batches split by GO) and serves clients over TDS.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -16,7 +17,7 @@ namespace SqlServer
         {
             int port = 1433;
             string database = ":memory:";
-            var scripts = new System.Collections.Generic.List<string>();
+            var scripts = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--port")

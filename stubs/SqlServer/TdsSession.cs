@@ -92,26 +92,20 @@ namespace SqlServer
 
             return Tokens(w =>
             {
-                foreach (var result in results)
+                for (int i = 0; i < results.Count; i++)
                 {
-                    if (result.Columns != null)
+                    if (results[i].Columns != null)
                     {
-                        ResultSet(w, result);
+                        ResultSet(w, results[i]);
                     }
 
-                    int count = result.Columns != null ? result.Rows.Count : result.RecordsAffected;
-                    Done(w, (ushort)(DoneMore | (count >= 0 ? DoneCount : 0)), count);
+                    int count = results[i].Columns != null ? results[i].Rows.Count : results[i].RecordsAffected;
+                    Done(w, (ushort)((i < results.Count - 1 ? DoneMore : 0) | (count >= 0 ? DoneCount : 0)), count);
                 }
 
                 if (results.Count == 0)
                 {
                     Done(w, 0, 0);
-                }
-                else
-                {
-                    w.BaseStream.Position -= 12;
-                    w.Write((ushort)(BitConverter.ToUInt16(((MemoryStream)w.BaseStream).GetBuffer(), (int)w.BaseStream.Position) & ~DoneMore));
-                    w.BaseStream.Seek(0, SeekOrigin.End);
                 }
             });
         }

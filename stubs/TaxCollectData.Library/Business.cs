@@ -42,7 +42,7 @@ namespace TaxCollectData.Library.Business
         internal string PrivateKeyPath { get; set; }
         internal string Url { get; set; }
 
-        public string Token { get; private set; }
+        private string token;
 
         public ServerInformation GetServerInformation()
         {
@@ -56,8 +56,8 @@ namespace TaxCollectData.Library.Business
 
         public Task<string> RequestTokenAsync()
         {
-            Token = Convert.ToBase64String(Sign(Encoding.UTF8.GetBytes(MemoryId + ":" + DateTimeOffset.Now.ToUnixTimeMilliseconds())));
-            return Task.FromResult(Token);
+            token = Convert.ToBase64String(Sign(Encoding.UTF8.GetBytes(MemoryId + ":" + DateTimeOffset.Now.ToUnixTimeMilliseconds())));
+            return Task.FromResult(token);
         }
 
         public Task<SendInvoicesResponse> SendInvoicesAsync(List<InvoiceDto> invoices, Dictionary<string, string> headers)
@@ -84,19 +84,19 @@ namespace TaxCollectData.Library.Business
 
         public Task<List<InquiryResult>> InquiryByReferenceIdAsync(List<string> referenceIds)
         {
-            return Task.FromResult(referenceIds.Select(id => Inquiry(id, sentInvoices.TryGetValue(id, out var sent) ? sent : null)).ToList());
+            return Task.FromResult(referenceIds.Select(id => Inquiry(sentInvoices.TryGetValue(id, out var sent) ? sent : null)).ToList());
         }
 
         public List<InquiryResult> InquiryByUidAndFiscalId(List<UidAndFiscalId> uidAndFiscalIds)
         {
-            return uidAndFiscalIds.Select(pair => Inquiry(pair.Uid, sentInvoices.Values.FirstOrDefault(s => s.Uid == pair.Uid && s.MemoryId == pair.FiscalId))).ToList();
+            return uidAndFiscalIds.Select(pair => Inquiry(sentInvoices.Values.FirstOrDefault(s => s.Uid == pair.Uid && s.MemoryId == pair.FiscalId))).ToList();
         }
 
-        private static InquiryResult Inquiry(string id, SentInvoice sent)
+        private static InquiryResult Inquiry(SentInvoice sent)
         {
             return sent == null
-                ? new InquiryResult { ReferenceNumber = id, Status = "NOT_FOUND" }
-                : new InquiryResult { ReferenceNumber = sent.ReferenceNumber, Uid = sent.Uid, Status = sent.Status, Data = sent.Data };
+                ? new InquiryResult { Status = "NOT_FOUND" }
+                : new InquiryResult { Status = sent.Status, Data = sent.Data };
         }
 
         private List<InquiryError> Check(InvoiceDto invoice)

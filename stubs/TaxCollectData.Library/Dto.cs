@@ -76,8 +76,6 @@ namespace TaxCollectData.Library.Dto.Transfer
 
     public class InquiryResult
     {
-        public string ReferenceNumber { get; set; }
-        public string Uid { get; set; }
         public string Status { get; set; }
         public string Data { get; set; }
     }
