@@ -42,8 +42,6 @@ namespace TaxCollectData.Library.Business
         internal string PrivateKeyPath { get; set; }
         internal string Url { get; set; }
 
-        private string token;
-
         public ServerInformation GetServerInformation()
         {
             return new ServerInformation { ServerTime = DateTimeOffset.Now.ToUnixTimeMilliseconds() };
@@ -56,8 +54,7 @@ namespace TaxCollectData.Library.Business
 
         public Task<string> RequestTokenAsync()
         {
-            token = Convert.ToBase64String(Sign(Encoding.UTF8.GetBytes(MemoryId + ":" + DateTimeOffset.Now.ToUnixTimeMilliseconds())));
-            return Task.FromResult(token);
+            return Task.FromResult(Convert.ToBase64String(Sign(Encoding.UTF8.GetBytes(MemoryId + ":" + DateTimeOffset.Now.ToUnixTimeMilliseconds()))));
         }
 
         public Task<SendInvoicesResponse> SendInvoicesAsync(List<InvoiceDto> invoices, Dictionary<string, string> headers)
