@@ -24,11 +24,12 @@ namespace ServiceAPI.Moadian.Tests
             Assert.Equal(22, ((string)invoice.TaxID).Length);
             Assert.StartsWith(ServiceFixture.MemoryId, (string)invoice.TaxID);
             Assert.Equal(1, (int)invoice.StatusOfSendingTaxesInt);
-            var details = await service.Row("select ReferenceID, StatusSM, KindSM from SM_Details where Shfacfo = 1");
+            var details = await service.Row("select TaxID, ReferenceID, StatusSM, KindSM from SM_Details where Shfacfo = 1");
+            Assert.Equal((string)invoice.TaxID, (string)details.TaxID);
             Assert.Equal((string)invoice.ReferenceID, (string)details.ReferenceID);
             Assert.Equal(1, (int)details.StatusSM);
             Assert.Equal(1, (int)details.KindSM);
-            Assert.Equal(1, (int)(await service.Row("select count(*) as n from UserActivities where GhabzNumber = 1 and ActionID = 355 and UserID = 5")).n);
+            Assert.Contains($"## TaxID : {invoice.TaxID} ##", (string)(await service.Row("select Comment from UserActivities where GhabzNumber = 1 and ActionID = 355 and UserID = 5")).Comment);
         }
 
         [Fact]
@@ -118,7 +119,9 @@ namespace ServiceAPI.Moadian.Tests
 
                 Assert.False(ok);
                 Assert.Contains("ممكن است فاكتور در سامانه موديان ثبت شده باشد", message);
-                Assert.Equal(2, (int)(await service.Row("select StatusSM from SM_Details where Shfacfo = 4")).StatusSM);
+                var details = await service.Row("select StatusSM, TaxID from SM_Details where Shfacfo = 4");
+                Assert.Equal(2, (int)details.StatusSM);
+                Assert.StartsWith(ServiceFixture.MemoryId, (string)details.TaxID);
             }
             finally
             {

@@ -440,7 +440,7 @@ where d.Active = 1 and d.p = 0 and p.p = 0 and d.shfac = {invoiceDTO.Shfacfo}
                 int KindTasvieh = invoiceDTO.Naghd ? 1 : (invoiceDTO.Nasieh ? 2 : (invoiceDTO.NaghdAndPOs ? 3 : 1));
                 int ActionID = invoiceDTO.StatusFactor == (int)StatusFactor.New ? 355 : (invoiceDTO.StatusFactor == (int)StatusFactor.Modified ? 356 : 1200);
                 string ActionName = invoiceDTO.StatusFactor == (int)StatusFactor.New ? "ايجاد" : (invoiceDTO.StatusFactor == (int)StatusFactor.Modified ? "ويرايش" : "--");
-                string TaxIDForSM = invoiceDTO.StatusFactor == (int)StatusFactor.New ? invoiceDTO.TaxID : NewTaxID;
+                string TaxIDForSM = invoiceDTO.StatusFactor == (int)StatusFactor.New ? StrTaxID : NewTaxID;
 
                 if (InquiryRes.First().Status == "SUCCESS")
                 {
@@ -631,7 +631,7 @@ values({invoiceDTO.StatusFactor}, '{SqlText(TaxIDForSM)}', '{SqlText(invoiceDTO.
                 int KindTasvieh = invoiceDTO.Naghd ? 1 : (invoiceDTO.Nasieh ? 2 : (invoiceDTO.NaghdAndPOs ? 3 : 1));
                 int ActionID = invoiceDTO.StatusFactor == (int)StatusFactor.New ? 355 : (invoiceDTO.StatusFactor == (int)StatusFactor.Modified ? 356 : 1200);
                 string ActionName = invoiceDTO.StatusFactor == (int)StatusFactor.New ? "ايجاد" : (invoiceDTO.StatusFactor == (int)StatusFactor.Modified ? "ويرايش" : "--");
-                string TaxIDForSM = invoiceDTO.StatusFactor == (int)StatusFactor.New ? invoiceDTO.TaxID : NewTaxID;
+                string TaxIDForSM = invoiceDTO.StatusFactor == (int)StatusFactor.New ? StrTaxID : NewTaxID;
 
                 string ScriptCatch = "\r\n" + $@"declare @Shfacfo int = {invoiceDTO.Shfacfo}
 declare @LastRdf_ int = ((select MAX(s.rdf__) from sailfact s where s.shfacfo = @Shfacfo)-1)
