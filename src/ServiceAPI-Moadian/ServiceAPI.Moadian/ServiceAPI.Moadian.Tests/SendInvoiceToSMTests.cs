@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using ServiceAPI.Moadian.Helpers;
 using Xunit;
@@ -20,10 +22,11 @@ namespace ServiceAPI.Moadian.Tests
             var (ok, message) = await service.Post("SendInvoiceToSM", new { Shfacfo = 1, StatusFactor = 1, RandomSerialNumber = "0", TaxID = "--", Naghd = true, UserID = 5 });
 
             Assert.True(ok, message);
-            var invoice = await service.Row("select TaxID, ReferenceID, StatusOfSendingTaxesInt from sailfact where shfacfo = 1");
+            var invoice = await service.Row("select TaxID, ReferenceID, StatusOfSendingTaxesInt, SendDateAndTimeOnFactor from sailfact where shfacfo = 1");
             Assert.Equal(22, ((string)invoice.TaxID).Length);
             Assert.StartsWith(ServiceFixture.MemoryId, (string)invoice.TaxID);
             Assert.Equal(1, (int)invoice.StatusOfSendingTaxesInt);
+            Assert.Equal(new DateTimeOffset(new PersianCalendar().ToDateTime(1405, 9, 15, 0, 30, 0, 0)).ToUnixTimeMilliseconds().ToString(), (string)invoice.SendDateAndTimeOnFactor);
             var details = await service.Row("select TaxID, ReferenceID, StatusSM, KindSM from SM_Details where Shfacfo = 1");
             Assert.Equal((string)invoice.TaxID, (string)details.TaxID);
             Assert.Equal((string)invoice.ReferenceID, (string)details.ReferenceID);

@@ -2,7 +2,7 @@ insert into CUSTOMERS (SHMO, c_mel, Shenaseh_Egh, PersonalityType, ShenaseHoviat
 insert into inventory (shka, KalaID, naka, mohvah, vahwe) values (1, '2710000000015', 'Rice', 1, 1)
 insert into inventory (shka, KalaID, naka, mohvah, vahwe) values (2, '2710000000022', 'Tea', 12, 6)
 insert into inventory (shka, KalaID, naka, mohvah, vahwe) values (3, NULL, 'Bread', 1, 1)
-insert into sailfact (rdf__, shfacfo, [date], time_, shmo, active, sumlineall_fel, SumTafifAghlam_fel, tax_fel, avarez_fel) values (1, 1, '1405/09/15', '10:30', 1, 't', 240000, 5000, 21150, 0)
+insert into sailfact (rdf__, shfacfo, [date], time_, shmo, active, sumlineall_fel, SumTafifAghlam_fel, tax_fel, avarez_fel) values (1, 1, '1405/09/15', '12:30 AM', 1, 't', 240000, 5000, 21150, 0)
 insert into subsailfact (rdf__, shfacfo, SHKA, RDF, tedvah_fel, tedjoz_fel, JOZPRICE, litakhma_fel, ptax, pavarez, tax_fel, avarez_fel) values (1, 1, 1, 1, 2, 0, 50000, 0, 9, 0, 9000, 0)
 insert into subsailfact (rdf__, shfacfo, SHKA, RDF, tedvah_fel, tedjoz_fel, JOZPRICE, litakhma_fel, ptax, pavarez, tax_fel, avarez_fel) values (1, 1, 2, 2, 1, 2, 10000, 5000, 9, 0, 12150, 0)
 insert into sailfact (rdf__, shfacfo, [date], time_, shmo, active, sumlineall_fel, SumTafifAghlam_fel, tax_fel, avarez_fel) values (2, 2, '1405/09/16', '11:00', 1, 't', 30000, 0, 2700, 0)

@@ -1356,7 +1356,7 @@ update SM_Details set [Active] = 0 where [SMDetailsID] = {invoiceDTO.SMDetailsID
                 string time12Hours = Time;
 
                 string[] parts = time12Hours.Split(':');
-                int hour = int.Parse(parts[0]);
+                int hour = time12Hours.EndsWith("AM") ? int.Parse(parts[0]) % 12 : int.Parse(parts[0]);
                 int minutesAndPeriod = int.Parse(parts[1].Substring(0, 2));
 
                 if (time12Hours.EndsWith("PM") && !time12Hours.StartsWith("12"))
@@ -1390,7 +1390,7 @@ update SM_Details set [Active] = 0 where [SMDetailsID] = {invoiceDTO.SMDetailsID
                 string time12Hours = Time;
 
                 string[] parts = time12Hours.Split(':');
-                int hour = int.Parse(parts[0]);
+                int hour = time12Hours.EndsWith("AM") ? int.Parse(parts[0]) % 12 : int.Parse(parts[0]);
                 int minutesAndPeriod = int.Parse(parts[1].Substring(0, 2));
 
                 if (time12Hours.EndsWith("PM") && !time12Hours.StartsWith("12"))
