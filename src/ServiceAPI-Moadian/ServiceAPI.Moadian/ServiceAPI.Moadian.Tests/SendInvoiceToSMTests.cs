@@ -32,6 +32,7 @@ namespace ServiceAPI.Moadian.Tests
             Assert.Equal((string)invoice.ReferenceID, (string)details.ReferenceID);
             Assert.Equal(1, (int)details.StatusSM);
             Assert.Equal(1, (int)details.KindSM);
+            Assert.Equal(1, (int)(await service.Row("select count(*) as n from UserActivities where GhabzNumber = 1 and ActionID = 355 and UserID = 5")).n);
             Assert.Contains($"## TaxID : {invoice.TaxID} ##", (string)(await service.Row("select Comment from UserActivities where GhabzNumber = 1 and ActionID = 355 and UserID = 5")).Comment);
         }
 
