@@ -856,9 +856,9 @@ where shfacfo = {invoiceDTO.Shfacfo} and active = 't'
         {
             Dictionary<bool, string> result = new Dictionary<bool, string>();
             var result1 = string.Empty;
-            string StrP = string.Empty;
-            string StrP2 = string.Empty;
-            string RandomNumber_10digit = string.Empty;
+            string StrTaxID = string.Empty;
+            string ReferenceNumber = string.Empty;
+            string NewTaxID = string.Empty;
             string PrivateKeyFilePath = string.Empty;
 
             var GetSettingSM = "select \r\n  id\r\n, dis\r\n, [value]\r\nfrom overal_setting where id in (367,368,369)";
@@ -932,8 +932,7 @@ inner join sailfact s on b.shfac = s.shfacfo
 inner join CUSTOMERS c on s.shmo = c.SHMO
 where b.kind = 1 and b.shfac = {invoiceDTO.Shfacfo} and b.Active = 1 and s.active = 't'";
                 
-                var sailFactService = (await ToolBox.RunTask<SailFactService>(GetSailFactService)).FirstOrDefault();
-                SailFactService Shfac = sailFactService;
+                SailFactService Shfac = (await ToolBox.RunTask<SailFactService>(GetSailFactService)).FirstOrDefault();
 
                 var GetSailFactSubsService = $@"
 select
@@ -980,10 +979,9 @@ order by v.rdf_kh
                 var UnixSecondsNow = dtoffsetNow.ToUnixTimeMilliseconds();
                 Random random = new Random();
                 long randomValue2 = random.Next(100000000, 999999999);
-                var TaxID = invoiceDTO.TaxID == string.Empty || invoiceDTO.TaxID == "--" ? TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, FactorDateTime2) : invoiceDTO.TaxID;
-                StrP = TaxID;
+                StrTaxID = invoiceDTO.TaxID == string.Empty || invoiceDTO.TaxID == "--" ? TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, FactorDateTime2) : invoiceDTO.TaxID;
 
-                RandomNumber_10digit = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, CurrentDate);
+                NewTaxID = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, CurrentDate);
 
                 try
                 {
@@ -1026,7 +1024,7 @@ order by v.rdf_kh
                     Tax17 = 0,
                     Indatim = ((invoiceDTO.StatusFactor == (int)StatusFactor.New || invoiceDTO.StatusFactor == (int)StatusFactor.Delete) ? FactorDateTime : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? UnixSecondsNow : FactorDateTime)),
                     Indati2m = ((invoiceDTO.StatusFactor == (int)StatusFactor.New || invoiceDTO.StatusFactor == (int)StatusFactor.Delete) ? UnixSecondsNow : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? FactorDateTime : UnixSecondsNow)),
-                    Taxid = invoiceDTO.StatusFactor == (int)StatusFactor.New ? StrP : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Delete || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? RandomNumber_10digit : StrP),
+                    Taxid = invoiceDTO.StatusFactor == (int)StatusFactor.New ? StrTaxID : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Delete || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? NewTaxID : StrTaxID),
                     Tob = Shfac.PersonalityType,
                     Tinb = (Shfac.ShenaseEghtesadi == null || Shfac.ShenaseEghtesadi == string.Empty || Shfac.ShenaseEghtesadi == "--") ? "12345678912345" : Shfac.ShenaseEghtesadi,
                     Bbc = (Shfac.CodeShobeForoshande == string.Empty || Shfac.CodeShobeForoshande == "--") ? null : Shfac.CodeShobeForoshande,
@@ -1034,7 +1032,7 @@ order by v.rdf_kh
                     Billid = "",
                     Cdcd = 10000,
                     Cdcn = "",
-                    Irtaxid = StrP.PadRight(22, '0'),
+                    Irtaxid = StrTaxID.PadRight(22, '0'),
                     Scln = "",
                     Tadis = Math.Truncate(Shfac.sumlineall_fel.GetValueOrDefault()) - Math.Truncate(Shfac.SumTafifAghlam_fel.GetValueOrDefault()),
                     Tocv = Shfac.Count,
@@ -1127,11 +1125,10 @@ order by v.rdf_kh
                 };
 
                 var PostApi = await TaxApiService.Instance.TaxApis.SendInvoicesAsync(invoiceDtos, null);
-                var PostApi2 = PostApi;
                 await Task.Delay(10000);
 
-                var Res = PostApi2.Body.Result.First();
-                StrP2 = Res.ReferenceNumber;
+                var Res = PostApi.Body.Result.First();
+                ReferenceNumber = Res.ReferenceNumber;
 
                 TaxApiService.Instance.Init(HafezeYektaFactor, new Pkcs8SignatoryConfig(PrivateKeyFilePath), new NormalProperties(ClientType.WareHouse, ""), UrlApi);
 
@@ -1139,7 +1136,7 @@ order by v.rdf_kh
 
                 await TaxApiService.Instance.TaxApis.RequestTokenAsync();
 
-                var InquiryRes = await TaxApiService.Instance.TaxApis.InquiryByReferenceIdAsync(new List<string>() { StrP2 });
+                var InquiryRes = await TaxApiService.Instance.TaxApis.InquiryByReferenceIdAsync(new List<string>() { ReferenceNumber });
 
                 if (InquiryRes.First().Status == "SUCCESS")
                 {
@@ -1148,7 +1145,7 @@ order by v.rdf_kh
 
                     string ScriptNewSM = $@"
 insert into dbo.SM_Details([KindSM], [TaxID], [TaxIDReference], [ReferenceID], [DateSM], [TimeSM], [KindTasvieh], [Shfacfo], [StatusSM], [ShBackSanad], [Active])
-values({(int)StatusFactor.Delete}, '{RandomNumber_10digit}', '{SqlText(invoiceDTO.TaxID)}', '{StrP2}',dbo.ReturnDateServer(),(SELECT cast(CONVERT(time, GETDATE()) as nvarchar(8))), {(invoiceDTO.Naghd ? 1 : (invoiceDTO.Nasieh ? 2 : (invoiceDTO.NaghdAndPOs ? 3 : 1)))}, {invoiceDTO.Shfacfo}, {(int)StatusSM.SuccessfulSentToSM}, {invoiceDTO.ShSanadBargashti}, 1)
+values({(int)StatusFactor.Delete}, '{NewTaxID}', '{SqlText(invoiceDTO.TaxID)}', '{ReferenceNumber}',dbo.ReturnDateServer(),(SELECT cast(CONVERT(time, GETDATE()) as nvarchar(8))), {(invoiceDTO.Naghd ? 1 : (invoiceDTO.Nasieh ? 2 : (invoiceDTO.NaghdAndPOs ? 3 : 1)))}, {invoiceDTO.Shfacfo}, {(int)StatusSM.SuccessfulSentToSM}, {invoiceDTO.ShSanadBargashti}, 1)
 ";
                     string ScriptNewActivities = $@"
 insert into UserActivities([UserID], [ActionID], [DateClient], [DateServer], [TimeServer], [GhabzNumber], [Shmo], [BankID], [Price], [Comment], [SpecailGUID])
@@ -1162,7 +1159,7 @@ values(
 , NULL
 , NULL
 , NULL
-, 'برگشت از فروش شماره سند {invoiceDTO.ShSanadBargashti} فاكتور شماره {invoiceDTO.Shfacfo} در سامانه موديان ## TaxID : {RandomNumber_10digit} ## RefrenceID : {StrP2} ## RefrenceTaxID : {SqlText(invoiceDTO.TaxID)} Status : SUCCESS'
+, 'برگشت از فروش شماره سند {invoiceDTO.ShSanadBargashti} فاكتور شماره {invoiceDTO.Shfacfo} در سامانه موديان ## TaxID : {NewTaxID} ## RefrenceID : {ReferenceNumber} ## RefrenceTaxID : {SqlText(invoiceDTO.TaxID)} Status : SUCCESS'
 , '{invoiceDTO.StatusFactor}')
 ";
 
@@ -1172,7 +1169,7 @@ values(
                 {
                     string ScriptNewSM = $@"
 insert into dbo.SM_Details([KindSM], [TaxID], [TaxIDReference], [ReferenceID], [DateSM], [TimeSM], [KindTasvieh], [Shfacfo], [StatusSM], [ShBackSanad], [Active])
-values({(int)StatusFactor.Delete}, '{RandomNumber_10digit}', '{SqlText(invoiceDTO.TaxID)}', '{StrP2}',dbo.ReturnDateServer(),(SELECT cast(CONVERT(time, GETDATE()) as nvarchar(8))), {(invoiceDTO.Naghd ? 1 : (invoiceDTO.Nasieh ? 2 : (invoiceDTO.NaghdAndPOs ? 3 : 1)))}, {invoiceDTO.Shfacfo}, {(int)StatusSM.Unknown}, {invoiceDTO.ShSanadBargashti}, 1)
+values({(int)StatusFactor.Delete}, '{NewTaxID}', '{SqlText(invoiceDTO.TaxID)}', '{ReferenceNumber}',dbo.ReturnDateServer(),(SELECT cast(CONVERT(time, GETDATE()) as nvarchar(8))), {(invoiceDTO.Naghd ? 1 : (invoiceDTO.Nasieh ? 2 : (invoiceDTO.NaghdAndPOs ? 3 : 1)))}, {invoiceDTO.Shfacfo}, {(int)StatusSM.Unknown}, {invoiceDTO.ShSanadBargashti}, 1)
 ";
                     string ScriptNewActivities = $@"
 insert into UserActivities([UserID], [ActionID], [DateClient], [DateServer], [TimeServer], [GhabzNumber], [Shmo], [BankID], [Price], [Comment], [SpecailGUID])
@@ -1186,7 +1183,7 @@ values(
 , NULL
 , NULL
 , NULL
-, 'برگشت از فروش شماره سند {invoiceDTO.ShSanadBargashti} فاكتور شماره {invoiceDTO.Shfacfo} در سامانه موديان ## TaxID : {RandomNumber_10digit} ## RefrenceID : {StrP2} ## RefrenceTaxID : {SqlText(invoiceDTO.TaxID)} Status : pending'
+, 'برگشت از فروش شماره سند {invoiceDTO.ShSanadBargashti} فاكتور شماره {invoiceDTO.Shfacfo} در سامانه موديان ## TaxID : {NewTaxID} ## RefrenceID : {ReferenceNumber} ## RefrenceTaxID : {SqlText(invoiceDTO.TaxID)} Status : pending'
 , '{invoiceDTO.StatusFactor}')
 ";
 
@@ -1219,7 +1216,7 @@ values(
 
                 string ScriptNewSM = $@"
 insert into dbo.SM_Details([KindSM], [TaxID], [TaxIDReference], [ReferenceID], [DateSM], [TimeSM], [KindTasvieh], [Shfacfo], [StatusSM], [ShBackSanad], [Active])
-values({(int)StatusFactor.Delete}, '{RandomNumber_10digit}', '{SqlText(invoiceDTO.TaxID)}', '{StrP2}',dbo.ReturnDateServer(),(SELECT cast(CONVERT(time, GETDATE()) as nvarchar(8))), {(invoiceDTO.Naghd ? 1 : (invoiceDTO.Nasieh ? 2 : (invoiceDTO.NaghdAndPOs ? 3 : 1)))}, {invoiceDTO.Shfacfo}, {(int)StatusSM.Error}, {invoiceDTO.ShSanadBargashti}, 1)
+values({(int)StatusFactor.Delete}, '{NewTaxID}', '{SqlText(invoiceDTO.TaxID)}', '{ReferenceNumber}',dbo.ReturnDateServer(),(SELECT cast(CONVERT(time, GETDATE()) as nvarchar(8))), {(invoiceDTO.Naghd ? 1 : (invoiceDTO.Nasieh ? 2 : (invoiceDTO.NaghdAndPOs ? 3 : 1)))}, {invoiceDTO.Shfacfo}, {(int)StatusSM.Error}, {invoiceDTO.ShSanadBargashti}, 1)
 ";
                 string ScriptNewActivities = $@"
 insert into UserActivities([UserID], [ActionID], [DateClient], [DateServer], [TimeServer], [GhabzNumber], [Shmo], [BankID], [Price], [Comment], [SpecailGUID])
@@ -1233,7 +1230,7 @@ values(
 , NULL
 , NULL
 , NULL
-, 'برگشت از فروش شماره سند {invoiceDTO.ShSanadBargashti} فاكتور شماره {invoiceDTO.Shfacfo} در سامانه موديان ## TaxID : {RandomNumber_10digit} ## RefrenceID : {StrP2} ## RefrenceTaxID : {SqlText(invoiceDTO.TaxID)} Status : Error'
+, 'برگشت از فروش شماره سند {invoiceDTO.ShSanadBargashti} فاكتور شماره {invoiceDTO.Shfacfo} در سامانه موديان ## TaxID : {NewTaxID} ## RefrenceID : {ReferenceNumber} ## RefrenceTaxID : {SqlText(invoiceDTO.TaxID)} Status : Error'
 , '{invoiceDTO.StatusFactor}')
 ";
 
