@@ -742,9 +742,7 @@ values({invoiceDTO.StatusFactor}, '{SqlText(TaxIDForSM)}', '{SqlText(invoiceDTO.
 
             string UrlApi = "https://tp.tax.gov.ir/req/api";
 
-            string Shenase2 = invoiceDTO.HafezeYekta;
-
-            TaxApiService.Instance.Init(Shenase2, new Pkcs8SignatoryConfig(PrivateKeyFilePath), new NormalProperties(ClientType.WareHouse, ""), UrlApi);
+            TaxApiService.Instance.Init(invoiceDTO.HafezeYekta, new Pkcs8SignatoryConfig(PrivateKeyFilePath), new NormalProperties(ClientType.WareHouse, ""), UrlApi);
 
             await TaxApiService.Instance.TaxApis.GetServerInformationAsync();
 
@@ -765,14 +763,13 @@ select isnull(StatusOfSendingTaxesInt,0) as 'StatusOfSendingTaxesInt' from sailf
 
             try
             {
-                var GetTaxID = $@"
+                var GetUid = $@"
 select isnull(RandomNumber_10digit,'') as 'RandomNumber_10digit' from sailfact where shfacfo = {invoiceDTO.Shfacfo} and active = 't'
 ";
-                var SailFactServices2 = await ToolBox.RunTask<SailFactService>(GetTaxID);
-                var TaxOrderingElement = SailFactServices2.FirstOrDefault().RandomNumber_10digit;
-                if (TaxOrderingElement != string.Empty)
+                var Uid = (await ToolBox.RunTask<SailFactService>(GetUid)).FirstOrDefault().RandomNumber_10digit;
+                if (Uid != string.Empty)
                 {
-                    UidAndFiscalId uidAndFiscalId = new UidAndFiscalId(TaxOrderingElement, Shenase2);
+                    UidAndFiscalId uidAndFiscalId = new UidAndFiscalId(Uid, invoiceDTO.HafezeYekta);
 
                     var InquiryByUidAndFiscalId = TaxApiService.Instance.TaxApis.InquiryByUidAndFiscalId(new List<UidAndFiscalId>() { uidAndFiscalId });
 
@@ -1297,9 +1294,7 @@ values(
 
             string UrlApi = "https://tp.tax.gov.ir/req/api";
 
-            string Shenase2 = invoiceDTO.HafezeYekta;
-
-            TaxApiService.Instance.Init(Shenase2, new Pkcs8SignatoryConfig(PrivateKeyFilePath), new NormalProperties(ClientType.WareHouse, ""), UrlApi);
+            TaxApiService.Instance.Init(invoiceDTO.HafezeYekta, new Pkcs8SignatoryConfig(PrivateKeyFilePath), new NormalProperties(ClientType.WareHouse, ""), UrlApi);
 
             await TaxApiService.Instance.TaxApis.GetServerInformationAsync();
 
