@@ -253,7 +253,7 @@ order by sub.RDF
 
                 var CurrentDate = DateTime.Now;
                 var dtoffsetNow = new DateTimeOffset(CurrentDate);
-                var UnixSecondsNow = dtoffsetNow.ToUnixTimeMilliseconds();
+                var UnixMillisecondsNow = dtoffsetNow.ToUnixTimeMilliseconds();
                 Random random = new Random();
                 long randomValue2 = long.Parse(invoiceDTO.RandomSerialNumber) == 0 ? random.Next(100000000, 999999999) : long.Parse(invoiceDTO.RandomSerialNumber);
                 StrTaxID = invoiceDTO.TaxID == string.Empty || invoiceDTO.TaxID == "--" ? TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, FactorDateTime2) : invoiceDTO.TaxID;
@@ -283,8 +283,8 @@ order by sub.RDF
                     Insp = invoiceDTO.Nasieh ? FactorTotal : 0,
                     Tvop = 0,
                     Tax17 = 0,
-                    Indatim = (invoiceDTO.StatusFactor == (int)StatusFactor.New ? FactorDateTime : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? UnixSecondsNow : FactorDateTime)),
-                    Indati2m = UnixSecondsNow,
+                    Indatim = (invoiceDTO.StatusFactor == (int)StatusFactor.New ? FactorDateTime : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? UnixMillisecondsNow : FactorDateTime)),
+                    Indati2m = UnixMillisecondsNow,
                     Taxid = invoiceDTO.StatusFactor == (int)StatusFactor.New ? StrTaxID : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? NewTaxID : StrTaxID),
                     Tob = Shfac.PersonalityType,
                     Tinb = (Shfac.ShenaseEghtesadi == null || Shfac.ShenaseEghtesadi == string.Empty || Shfac.ShenaseEghtesadi == "--") ? "12345678912345" : Shfac.ShenaseEghtesadi,
@@ -516,7 +516,7 @@ TaxID = '{SqlText(SentTaxID)}'
 ,TaxSubmissionTime = (SELECT cast(CONVERT(time, GETDATE()) as nvarchar(8)))
 ,ReferenceNo = '{SqlText(SentTaxID)}'
 ,RandomNumber_10digit = '{Uid}'
-,SendDateAndTimeOnSM = '{UnixSecondsNow}'
+,SendDateAndTimeOnSM = '{UnixMillisecondsNow}'
 ,SendDateAndTimeOnFactor = '{FactorDateTime}'
 ,TaxType = {KindTasvieh}
 where shfacfo = @Shfacfo and active = 't'" + "\r\n";
@@ -673,15 +673,15 @@ values({invoiceDTO.StatusFactor}, '{SqlText(TaxIDForSM)}', '{SqlText(invoiceDTO.
                 return result;
             }
         }
-        private static void SaveErrorToFile(string errorMessage, string Pass)
+        private static void SaveErrorToFile(string errorMessage, string PrivateKeyFilePath)
         {
             try
             {
-                string _filePath1 = string.Format(@"{0}\{1:yyyy-MM-dd_HH-mm-ss}.txt", Pass.Replace(@"\privatekey.txt", string.Empty), DateTime.Now);
-                Directory.CreateDirectory(Path.GetDirectoryName(_filePath1));
-                System.IO.File.AppendAllText(_filePath1, string.Format("[{0}] {1}", DateTime.Now, errorMessage.Replace(":", string.Empty)));
+                string filePath = string.Format(@"{0}\{1:yyyy-MM-dd_HH-mm-ss}.txt", PrivateKeyFilePath.Replace(@"\privatekey.txt", string.Empty), DateTime.Now);
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+                System.IO.File.AppendAllText(filePath, string.Format("[{0}] {1}", DateTime.Now, errorMessage.Replace(":", string.Empty)));
             }
-            catch (Exception ex)
+            catch
             {
             }
         }
@@ -973,7 +973,7 @@ order by v.rdf_kh
 
                 var CurrentDate = DateTime.Now;
                 var dtoffsetNow = new DateTimeOffset(CurrentDate);
-                var UnixSecondsNow = dtoffsetNow.ToUnixTimeMilliseconds();
+                var UnixMillisecondsNow = dtoffsetNow.ToUnixTimeMilliseconds();
                 Random random = new Random();
                 long randomValue2 = random.Next(100000000, 999999999);
                 StrTaxID = invoiceDTO.TaxID == string.Empty || invoiceDTO.TaxID == "--" ? TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, FactorDateTime2) : invoiceDTO.TaxID;
@@ -1019,8 +1019,8 @@ order by v.rdf_kh
                     Insp = invoiceDTO.Nasieh ? FactorTotal : 0,
                     Tvop = 0,
                     Tax17 = 0,
-                    Indatim = ((invoiceDTO.StatusFactor == (int)StatusFactor.New || invoiceDTO.StatusFactor == (int)StatusFactor.Delete) ? FactorDateTime : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? UnixSecondsNow : FactorDateTime)),
-                    Indati2m = ((invoiceDTO.StatusFactor == (int)StatusFactor.New || invoiceDTO.StatusFactor == (int)StatusFactor.Delete) ? UnixSecondsNow : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? FactorDateTime : UnixSecondsNow)),
+                    Indatim = ((invoiceDTO.StatusFactor == (int)StatusFactor.New || invoiceDTO.StatusFactor == (int)StatusFactor.Delete) ? FactorDateTime : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? UnixMillisecondsNow : FactorDateTime)),
+                    Indati2m = ((invoiceDTO.StatusFactor == (int)StatusFactor.New || invoiceDTO.StatusFactor == (int)StatusFactor.Delete) ? UnixMillisecondsNow : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? FactorDateTime : UnixMillisecondsNow)),
                     Taxid = invoiceDTO.StatusFactor == (int)StatusFactor.New ? StrTaxID : ((invoiceDTO.StatusFactor == (int)StatusFactor.Modified || invoiceDTO.StatusFactor == (int)StatusFactor.Delete || invoiceDTO.StatusFactor == (int)StatusFactor.Replaced) ? NewTaxID : StrTaxID),
                     Tob = Shfac.PersonalityType,
                     Tinb = (Shfac.ShenaseEghtesadi == null || Shfac.ShenaseEghtesadi == string.Empty || Shfac.ShenaseEghtesadi == "--") ? "12345678912345" : Shfac.ShenaseEghtesadi,
@@ -1341,15 +1341,13 @@ update SM_Details set [Active] = 0 where [SMDetailsID] = {invoiceDTO.SMDetailsID
         }
 
 
-        private long ReturnDateTime(string shamsiDateString, string Time, string Pass)
+        private long ReturnDateTime(string shamsiDateString, string time12Hours, string PrivateKeyFilePath)
         {
             try
             {
-                string time12Hours = Time;
-
-                string[] parts = time12Hours.Split(':');
-                int hour = time12Hours.EndsWith("AM") ? int.Parse(parts[0]) % 12 : int.Parse(parts[0]);
-                int minutesAndPeriod = int.Parse(parts[1].Substring(0, 2));
+                string[] timeParts = time12Hours.Split(':');
+                int hour = time12Hours.EndsWith("AM") ? int.Parse(timeParts[0]) % 12 : int.Parse(timeParts[0]);
+                int minute = int.Parse(timeParts[1].Substring(0, 2));
 
                 if (time12Hours.EndsWith("PM") && !time12Hours.StartsWith("12"))
                 {
@@ -1357,33 +1355,30 @@ update SM_Details set [Active] = 0 where [SMDetailsID] = {invoiceDTO.SMDetailsID
                 }
 
 
-                string[] parts2 = shamsiDateString.Split('/');
-                int year = int.Parse(parts2[0]);
-                int month = int.Parse(parts2[1]);
-                int day = int.Parse(parts2[2]);
+                string[] dateParts = shamsiDateString.Split('/');
+                int year = int.Parse(dateParts[0]);
+                int month = int.Parse(dateParts[1]);
+                int day = int.Parse(dateParts[2]);
 
                 PersianCalendar persianCalendar = new PersianCalendar();
-                DateTime gregorianDateTime = persianCalendar.ToDateTime(year, month, day, hour, minutesAndPeriod, 0, 0);
+                DateTime gregorianDateTime = persianCalendar.ToDateTime(year, month, day, hour, minute, 0, 0);
 
                 DateTimeOffset dtoffset = new DateTimeOffset(gregorianDateTime);
-                var UnixSeconds = dtoffset.ToUnixTimeMilliseconds();
-                return UnixSeconds;
+                return dtoffset.ToUnixTimeMilliseconds();
             }
             catch (Exception ex)
             {
-                SaveErrorToFile("ReturnDateTime " + ex.ToString(), Pass);
+                SaveErrorToFile("ReturnDateTime " + ex.ToString(), PrivateKeyFilePath);
                 throw;
             }
         }
-        private DateTime ReturnDateTimeFactor(string shamsiDateString, string Time, string Pass)
+        private DateTime ReturnDateTimeFactor(string shamsiDateString, string time12Hours, string PrivateKeyFilePath)
         {
             try
             {
-                string time12Hours = Time;
-
-                string[] parts = time12Hours.Split(':');
-                int hour = time12Hours.EndsWith("AM") ? int.Parse(parts[0]) % 12 : int.Parse(parts[0]);
-                int minutesAndPeriod = int.Parse(parts[1].Substring(0, 2));
+                string[] timeParts = time12Hours.Split(':');
+                int hour = time12Hours.EndsWith("AM") ? int.Parse(timeParts[0]) % 12 : int.Parse(timeParts[0]);
+                int minute = int.Parse(timeParts[1].Substring(0, 2));
 
                 if (time12Hours.EndsWith("PM") && !time12Hours.StartsWith("12"))
                 {
@@ -1391,18 +1386,18 @@ update SM_Details set [Active] = 0 where [SMDetailsID] = {invoiceDTO.SMDetailsID
                 }
 
 
-                string[] parts2 = shamsiDateString.Split('/');
-                int year = int.Parse(parts2[0]);
-                int month = int.Parse(parts2[1]);
-                int day = int.Parse(parts2[2]);
+                string[] dateParts = shamsiDateString.Split('/');
+                int year = int.Parse(dateParts[0]);
+                int month = int.Parse(dateParts[1]);
+                int day = int.Parse(dateParts[2]);
 
                 PersianCalendar persianCalendar = new PersianCalendar();
-                DateTime gregorianDateTime = persianCalendar.ToDateTime(year, month, day, hour, minutesAndPeriod, 0, 0);
+                DateTime gregorianDateTime = persianCalendar.ToDateTime(year, month, day, hour, minute, 0, 0);
                 return gregorianDateTime;
             }
             catch (Exception ex)
             {
-                SaveErrorToFile("ReturnDateTimeFactor " + ex.ToString(), Pass);
+                SaveErrorToFile("ReturnDateTimeFactor " + ex.ToString(), PrivateKeyFilePath);
                 throw;
             }
         }
