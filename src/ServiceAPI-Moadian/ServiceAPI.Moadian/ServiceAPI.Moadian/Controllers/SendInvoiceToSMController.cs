@@ -229,7 +229,7 @@ order by sub.RDF
                 }
 
                 var FactorDateTime = ReturnDateTime(Shfac.date, Shfac.time_, PrivateKeyFilePath);
-                var FactorDateTime2 = ReturnDateTimeFactor(Shfac.date, Shfac.time_, PrivateKeyFilePath);
+                var FactorGregorianDateTime = ReturnDateTimeFactor(Shfac.date, Shfac.time_, PrivateKeyFilePath);
 
                 TaxApiService.Instance.Init(HafezeYektaFactor, new Pkcs8SignatoryConfig(PrivateKeyFilePath), new NormalProperties(ClientType.WareHouse, ""), UrlApi);
 
@@ -255,9 +255,9 @@ order by sub.RDF
                 var dtoffsetNow = new DateTimeOffset(CurrentDate);
                 var UnixMillisecondsNow = dtoffsetNow.ToUnixTimeMilliseconds();
                 Random random = new Random();
-                long randomValue2 = long.Parse(invoiceDTO.RandomSerialNumber) == 0 ? random.Next(100000000, 999999999) : long.Parse(invoiceDTO.RandomSerialNumber);
-                StrTaxID = invoiceDTO.TaxID == string.Empty || invoiceDTO.TaxID == "--" ? TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, FactorDateTime2) : invoiceDTO.TaxID;
-                NewTaxID = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, CurrentDate);
+                long randomValue = long.Parse(invoiceDTO.RandomSerialNumber) == 0 ? random.Next(100000000, 999999999) : long.Parse(invoiceDTO.RandomSerialNumber);
+                StrTaxID = invoiceDTO.TaxID == string.Empty || invoiceDTO.TaxID == "--" ? TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue * 10, FactorGregorianDateTime) : invoiceDTO.TaxID;
+                NewTaxID = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue * 10, CurrentDate);
 
                 if (invoiceDTO.TaxID != string.Empty && invoiceDTO.TaxID == "--" && invoiceDTO.StatusFactor == (int)StatusFactor.Delete)
                 {
@@ -270,7 +270,7 @@ order by sub.RDF
                 {
                     Inty = Shfac.KindSM == 0 ? ((Shfac.CodeMeli != null && Shfac.CodeMeli.Length > 5 && (Shfac.ShenaseEghtesadi == null || Shfac.ShenaseEghtesadi == string.Empty || Shfac.ShenaseEghtesadi == "--")) ? 2 : 1) : Shfac.KindSM,
                     Inp = 1,
-                    Inno = $"{randomValue2}0",
+                    Inno = $"{randomValue}0",
                     Ins = invoiceDTO.StatusFactor,
                     Tins = invoiceDTO.ShenaseMeli,
                     Tprdis = Math.Truncate(Shfac.sumlineall_fel.GetValueOrDefault()),
@@ -303,7 +303,7 @@ order by sub.RDF
                 };
 
                 var BodyDto = new List<InvoiceBodyDto>();
-                bool kar = false;
+                bool isLastItem = false;
 
                 foreach (var item in SubSailFacts)
                 {
@@ -314,7 +314,7 @@ order by sub.RDF
 
                     if (item.RDF == SubSailFacts.Max(a => a.RDF))
                     {
-                        kar = true;
+                        isLastItem = true;
                         sumDiscountAmount = BodyDto.Sum(a => a.Dis.GetValueOrDefault());
                         sumAdisAmount = BodyDto.Sum(a => a.Adis.GetValueOrDefault());
                         sumtax = BodyDto.Sum(a => a.Vam.GetValueOrDefault());
@@ -336,11 +336,11 @@ order by sub.RDF
                         Fee = item.JOZPRICE
                         ,
                         Prdis = Math.Truncate(Amount * item.JOZPRICE),
-                        Dis = !kar ? Math.Truncate(item.litakhma_fel.GetValueOrDefault()) : (InvoiceHeaderDto.Tdis - sumDiscountAmount),
-                        Adis = !kar ? Math.Truncate(Amount * item.JOZPRICE) - Math.Truncate(item.litakhma_fel.GetValueOrDefault()) : InvoiceHeaderDto.Tadis - sumAdisAmount,
+                        Dis = !isLastItem ? Math.Truncate(item.litakhma_fel.GetValueOrDefault()) : (InvoiceHeaderDto.Tdis - sumDiscountAmount),
+                        Adis = !isLastItem ? Math.Truncate(Amount * item.JOZPRICE) - Math.Truncate(item.litakhma_fel.GetValueOrDefault()) : InvoiceHeaderDto.Tadis - sumAdisAmount,
                         Vra = Math.Truncate(item.ptax.GetValueOrDefault()) + Math.Truncate(item.pavarez.GetValueOrDefault()),
-                        Vam = !kar ? Math.Truncate(item.tax_fel.GetValueOrDefault() + item.avarez_fel.GetValueOrDefault()) : (InvoiceHeaderDto.Tvam - sumtax),
-                        Tsstam = !kar ? (Math.Truncate(Amount * item.JOZPRICE) - Math.Truncate(item.litakhma_fel.GetValueOrDefault()) + Math.Truncate(item.tax_fel.GetValueOrDefault()) + Math.Truncate(item.avarez_fel.GetValueOrDefault())) : (InvoiceHeaderDto.Tbill - sumPrice),
+                        Vam = !isLastItem ? Math.Truncate(item.tax_fel.GetValueOrDefault() + item.avarez_fel.GetValueOrDefault()) : (InvoiceHeaderDto.Tvam - sumtax),
+                        Tsstam = !isLastItem ? (Math.Truncate(Amount * item.JOZPRICE) - Math.Truncate(item.litakhma_fel.GetValueOrDefault()) + Math.Truncate(item.tax_fel.GetValueOrDefault()) + Math.Truncate(item.avarez_fel.GetValueOrDefault())) : (InvoiceHeaderDto.Tbill - sumPrice),
                         Bros = 0,
                         Cfee = 1,
                         Consfee = 0,
@@ -967,7 +967,7 @@ order by v.rdf_kh
                 }
 
                 var FactorDateTime = ReturnDateTime(Shfac.date, Shfac.time_, PrivateKeyFilePath);
-                var FactorDateTime2 = ReturnDateTimeFactor(Shfac.date, Shfac.time_, PrivateKeyFilePath);
+                var FactorGregorianDateTime = ReturnDateTimeFactor(Shfac.date, Shfac.time_, PrivateKeyFilePath);
 
                 TaxApiService.Instance.Init(HafezeYektaFactor, new Pkcs8SignatoryConfig(PrivateKeyFilePath), new NormalProperties(ClientType.WareHouse, ""), UrlApi);
 
@@ -975,10 +975,10 @@ order by v.rdf_kh
                 var dtoffsetNow = new DateTimeOffset(CurrentDate);
                 var UnixMillisecondsNow = dtoffsetNow.ToUnixTimeMilliseconds();
                 Random random = new Random();
-                long randomValue2 = random.Next(100000000, 999999999);
-                StrTaxID = invoiceDTO.TaxID == string.Empty || invoiceDTO.TaxID == "--" ? TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, FactorDateTime2) : invoiceDTO.TaxID;
+                long randomValue = random.Next(100000000, 999999999);
+                StrTaxID = invoiceDTO.TaxID == string.Empty || invoiceDTO.TaxID == "--" ? TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue * 10, FactorGregorianDateTime) : invoiceDTO.TaxID;
 
-                NewTaxID = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue2 * 10, CurrentDate);
+                NewTaxID = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(HafezeYektaFactor, randomValue * 10, CurrentDate);
 
                 try
                 {
@@ -1005,7 +1005,7 @@ order by v.rdf_kh
                     Inty = Shfac.KindSM == 0 ? ((Shfac.CodeMeli != null && Shfac.CodeMeli.Length > 5 && (Shfac.ShenaseEghtesadi == null || Shfac.ShenaseEghtesadi == string.Empty || Shfac.ShenaseEghtesadi == "--")) ? 2 : 1) : Shfac.KindSM
                     ,
                     Inp = 1,
-                    Inno = $"{randomValue2}0",
+                    Inno = $"{randomValue}0",
                     Ins = invoiceDTO.StatusFactor,
                     Tins = invoiceDTO.ShenaseMeli
                     ,
@@ -1039,7 +1039,7 @@ order by v.rdf_kh
                 };
 
                 var BodyDto = new List<InvoiceBodyDto>();
-                bool kar = false;
+                bool isLastItem = false;
 
 
                 foreach (var item in SubSailFacts)
@@ -1051,7 +1051,7 @@ order by v.rdf_kh
 
                     if (item.RDF == SubSailFacts.Max(a => a.RDF))
                     {
-                        kar = true;
+                        isLastItem = true;
                         sumDiscountAmount = BodyDto.Sum(a => a.Dis.GetValueOrDefault());
                         sumAdisAmount = BodyDto.Sum(a => a.Adis.GetValueOrDefault());
                         sumtax = BodyDto.Sum(a => a.Vam.GetValueOrDefault());
@@ -1071,11 +1071,11 @@ order by v.rdf_kh
                         Fee = item.JOZPRICE
                         ,
                         Prdis = Math.Truncate(((item.tedvah_fel.GetValueOrDefault() * item.Mohvah) + item.tedjoz_fel.GetValueOrDefault()) * item.JOZPRICE),
-                        Dis = !kar ? Math.Truncate(item.litakhma_fel.GetValueOrDefault()) : (InvoiceHeaderDto.Tdis - sumDiscountAmount),
-                        Adis = !kar ? Math.Truncate(((item.tedvah_fel.GetValueOrDefault() * item.Mohvah) + item.tedjoz_fel.GetValueOrDefault()) * item.JOZPRICE) - Math.Truncate(item.litakhma_fel.GetValueOrDefault()) : InvoiceHeaderDto.Tadis - sumAdisAmount,
+                        Dis = !isLastItem ? Math.Truncate(item.litakhma_fel.GetValueOrDefault()) : (InvoiceHeaderDto.Tdis - sumDiscountAmount),
+                        Adis = !isLastItem ? Math.Truncate(((item.tedvah_fel.GetValueOrDefault() * item.Mohvah) + item.tedjoz_fel.GetValueOrDefault()) * item.JOZPRICE) - Math.Truncate(item.litakhma_fel.GetValueOrDefault()) : InvoiceHeaderDto.Tadis - sumAdisAmount,
                         Vra = Math.Truncate(item.ptax.GetValueOrDefault()),
-                        Vam = !kar ? Math.Truncate(item.tax_fel.GetValueOrDefault()) : (InvoiceHeaderDto.Tvam - sumtax),
-                        Tsstam = !kar ? (Math.Truncate(((item.tedvah_fel.GetValueOrDefault() * item.Mohvah) + item.tedjoz_fel.GetValueOrDefault()) * item.JOZPRICE) - Math.Truncate(item.litakhma_fel.GetValueOrDefault()) + Math.Truncate(item.tax_fel.GetValueOrDefault())) : (InvoiceHeaderDto.Tbill - sumPrice),
+                        Vam = !isLastItem ? Math.Truncate(item.tax_fel.GetValueOrDefault()) : (InvoiceHeaderDto.Tvam - sumtax),
+                        Tsstam = !isLastItem ? (Math.Truncate(((item.tedvah_fel.GetValueOrDefault() * item.Mohvah) + item.tedjoz_fel.GetValueOrDefault()) * item.JOZPRICE) - Math.Truncate(item.litakhma_fel.GetValueOrDefault()) + Math.Truncate(item.tax_fel.GetValueOrDefault())) : (InvoiceHeaderDto.Tbill - sumPrice),
                         Bros = 0,
                         Cfee = 1,
                         Consfee = 0,
