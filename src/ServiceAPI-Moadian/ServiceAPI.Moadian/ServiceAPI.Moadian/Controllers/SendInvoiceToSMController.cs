@@ -578,7 +578,7 @@ values({invoiceDTO.StatusFactor}, '{SqlText(TaxIDForSM)}', '{SqlText(invoiceDTO.
                     }
                     else
                     {
-                        result.Add(false, string.Join("\r\n", new string[] { "قادر به بازيابي اطلاعات فاكتور بر اساس شماره مرجع نيست، لطفا مجددا وضعيت فاكتور را چك كنيد" }));
+                        result.Add(false, "قادر به بازيابي اطلاعات فاكتور بر اساس شماره مرجع نيست، لطفا مجددا وضعيت فاكتور را چك كنيد");
                     }
 
                     if (invoiceDTO.StatusFactor == (int)StatusFactor.New)
@@ -1201,7 +1201,7 @@ values(
                     }
                     else
                     {
-                        result.Add(false, string.Join("\r\n", new string[] { "قادر به بازيابي اطلاعات فاكتور بر اساس شماره مرجع نيست، لطفا مجددا وضعيت فاكتور را چك كنيد" }));
+                        result.Add(false, "قادر به بازيابي اطلاعات فاكتور بر اساس شماره مرجع نيست، لطفا مجددا وضعيت فاكتور را چك كنيد");
                     }
                 }
 
